@@ -31,6 +31,13 @@ namespace BelsaTra
                 finally { motor.Limpiar(); }
             }
 
+            return AbrirVentana(revisarSinReparar);
+        }
+
+        // The window is built in its own method, so a silent run loads no WPF assembly (Mono has
+        // none).
+        static int AbrirVentana(bool revisarSinReparar)
+        {
             var app = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
             AlbeRo.Arranque.Proteger(app, Nombre);
             var pantalla = new Pantalla(revisarSinReparar);
