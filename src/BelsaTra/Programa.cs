@@ -123,6 +123,9 @@ namespace BelsaTra
             // the script.
             info.RedirectStandardOutput = false;
             info.RedirectStandardError = false;
+            // An encoding is only allowed on a redirected stream.
+            info.StandardOutputEncoding = null;
+            info.StandardErrorEncoding = null;
             using (var proceso = Process.Start(info))
             {
                 proceso.WaitForExit();
