@@ -58,13 +58,15 @@ try {
     } elseif ($SoloRevisar) {
         Fila 'falla' 'Librerias' ('Defender quito ' + ($perdidos -join ', ') + '; al reparar se excluye ' + $Raiz + ' y se recuperan de la cuarentena')
     } else {
-        Add-MpPreference -ExclusionPath $Raiz -ErrorAction Stop
-        $mpcmdrun = Join-Path $env:ProgramFiles 'Windows Defender\MpCmdRun.exe'
-        foreach ($p in $perdidos) { & $mpcmdrun -Restore -FilePath $p 2>&1 | Out-Null }
-        $siguen = @($perdidos | Where-Object { -not (Test-Path -LiteralPath $_) })
-        $vuelven = @($perdidos | Where-Object { $siguen -notcontains $_ })
-        if ($vuelven.Count -gt 0) { Fila 'reparado' 'Librerias' ('se recuperaron de la cuarentena: ' + ($vuelven -join ', ')) }
-        if ($siguen.Count -gt 0) { Fila 'falla' 'Librerias' ('siguen faltando: ' + ($siguen -join ', ')) }
+        try {
+            Add-MpPreference -ExclusionPath $Raiz -ErrorAction Stop
+            $mpcmdrun = Join-Path $env:ProgramFiles 'Windows Defender\MpCmdRun.exe'
+            foreach ($p in $perdidos) { & $mpcmdrun -Restore -FilePath $p 2>&1 | Out-Null }
+            $siguen = @($perdidos | Where-Object { -not (Test-Path -LiteralPath $_) })
+            $vuelven = @($perdidos | Where-Object { $siguen -notcontains $_ })
+            if ($vuelven.Count -gt 0) { Fila 'reparado' 'Librerias' ('se recuperaron de la cuarentena: ' + ($vuelven -join ', ')) }
+            if ($siguen.Count -gt 0) { Fila 'falla' 'Librerias' ('siguen faltando: ' + ($siguen -join ', ')) }
+        } catch { Fila 'falla' 'Librerias' ('Defender quito ' + ($perdidos -join ', ') + '; no se pudo reparar: ' + (Razon $_)) }
     }
 } catch { Fila 'aviso' 'Librerias' ('no se pudo consultar Defender: ' + (Razon $_)) }
 
@@ -185,8 +187,8 @@ try {
 try {
     $libre = (Get-PSDrive -Name C -ErrorAction Stop).Free
     $gb = [math]::Round($libre / 1GB, 1)
-    if ($libre -lt 1GB) { Fila 'falla' 'Disco' ('solo quedan ' + $gb + ' GB libres en C:; libera espacio') }
-    elseif ($libre -lt 5GB) { Fila 'aviso' 'Disco' ('quedan ' + $gb + ' GB libres en C:') }
+    if ($libre -lt 1GB) { Fila 'falla' 'Disco' ('solo quedan ' + $gb.ToString() + ' GB libres en C:; libera espacio') }
+    elseif ($libre -lt 5GB) { Fila 'aviso' 'Disco' ('quedan ' + $gb.ToString() + ' GB libres en C:') }
     else { Fila 'ok' 'Disco' ($gb.ToString() + ' GB libres en C:') }
 } catch { Fila 'aviso' 'Disco' ('no se pudo medir: ' + (Razon $_)) }
 
