@@ -186,10 +186,10 @@ try {
 
 try {
     $libre = (Get-PSDrive -Name C -ErrorAction Stop).Free
-    $gb = [math]::Round($libre / 1GB, 1)
-    if ($libre -lt 1GB) { Fila 'falla' 'Disco' ('solo quedan ' + $gb.ToString() + ' GB libres en C:; libera espacio') }
-    elseif ($libre -lt 5GB) { Fila 'aviso' 'Disco' ('quedan ' + $gb.ToString() + ' GB libres en C:') }
-    else { Fila 'ok' 'Disco' ($gb.ToString() + ' GB libres en C:') }
+    $gb = ([math]::Round($libre / 1GB, 1)).ToString()
+    if ($libre -lt 1GB) { Fila 'falla' 'Disco' ('solo quedan ' + $gb + ' GB libres en C:; libera espacio') }
+    elseif ($libre -lt 5GB) { Fila 'aviso' 'Disco' ('quedan ' + $gb + ' GB libres en C:') }
+    else { Fila 'ok' 'Disco' ($gb + ' GB libres en C:') }
 } catch { Fila 'aviso' 'Disco' ('no se pudo medir: ' + (Razon $_)) }
 
 Area 'apagones'
