@@ -85,10 +85,11 @@ namespace BelsaTra
         ProcessStartInfo Info(bool soloRevisar)
         {
             // Paths go inside single-quoted PowerShell strings, where a quote is escaped by
-            // doubling it.
+            // doubling it. $LASTEXITCODE starts at 1, so a script that never runs (removed or
+            // blocked by an antivirus) ends with 1, not 0.
             string script = Path.Combine(Kit, "n-vitals.ps1").Replace("'", "''");
             string kit = Kit.Replace("'", "''");
-            string comando = "[Console]::OutputEncoding=[Text.Encoding]::UTF8; & '" + script + "' -Kit '" + kit + "'"
+            string comando = "[Console]::OutputEncoding=[Text.Encoding]::UTF8; $LASTEXITCODE=1; & '" + script + "' -Kit '" + kit + "'"
                 + (soloRevisar ? " -SoloRevisar" : "") + "; exit $LASTEXITCODE";
             return new ProcessStartInfo(PowerShell(), "-NoProfile -NonInteractive -ExecutionPolicy Bypass -Command \"" + comando + "\"")
             {

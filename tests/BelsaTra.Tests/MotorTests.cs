@@ -63,12 +63,16 @@ namespace BelsaTra.Tests
             Escribir(Path.Combine(unidad, "Users/ana/AppData/Local/Belvatec/Factura.exe_Url_x1/1.0.0.0/user.config"), new byte[64]);
         }
 
+        public MotorTests()
+        {
+            Environment.SetEnvironmentVariable("windir", Path.Combine(Checkout, "stubs", "Windows"));
+            Environment.SetEnvironmentVariable("UNIDAD_C", unidad);
+        }
+
         List<string> lineas;
 
         int Correr(bool soloRevisar)
         {
-            Environment.SetEnvironmentVariable("windir", Path.Combine(Checkout, "stubs", "Windows"));
-            Environment.SetEnvironmentVariable("UNIDAD_C", unidad);
             lineas = new List<string>();
             int codigo = -1;
             var listo = new ManualResetEventSlim();
@@ -205,6 +209,13 @@ namespace BelsaTra.Tests
             Assert.Equal(Base("clientes"), File.ReadAllBytes(Pos("Datos/clientes.db")));
             Assert.Contains("[REPARADO] clientes.db: faltaba en Datos; se restauro del respaldo",
                 Directory.GetFiles(Pos("Vitals"), "informe-*.txt").SelectMany(File.ReadAllLines));
+
+            // An antivirus that removes the extracted engine: the run could not be made, so 1.
+            var motor = new Motor();
+            motor.Preparar();
+            File.Delete(Path.Combine(motor.Kit, "n-vitals.ps1"));
+            try { Assert.Equal(1, motor.CorrerYEsperar(false)); }
+            finally { motor.Limpiar(); }
         }
     }
 }
