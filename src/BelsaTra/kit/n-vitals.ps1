@@ -122,7 +122,7 @@ try {
     } else {
         Reparar 'Carpeta' 'el grupo Usuarios no puede modificar la carpeta del programa' 'se le da permiso' 'se dio permiso de modificar al grupo Usuarios' {
             & icacls $Raiz /grant '*S-1-5-32-545:(OI)(CI)M' 2>&1 | Out-Null
-            if ($LASTEXITCODE -ne 0) { throw ('icacls termino con codigo ' + $LASTEXITCODE) }
+            if ($LASTEXITCODE -ne 0) { throw ('error de icacls, codigo ' + $LASTEXITCODE) }
         }
     }
 } catch { Fila 'aviso' 'Carpeta' ('no se pudo revisar: ' + (Razon $_)) }
@@ -130,7 +130,7 @@ try {
 try {
     $exclusiones = @((Get-MpPreference -ErrorAction Stop).ExclusionPath | Where-Object { $_ -and $_.TrimEnd('\') -eq $Raiz })
     if ($exclusiones.Count -gt 0) {
-        Fila 'ok' 'Defender' ($Raiz + ' esta entre las exclusiones')
+        Fila 'ok' 'Defender' ('las exclusiones incluyen ' + $Raiz)
     } else {
         Reparar 'Defender' ($Raiz + ' sin excluir') 'se excluye' ($Raiz + ' se agrego a las exclusiones') {
             Add-MpPreference -ExclusionPath $Raiz -ErrorAction Stop
@@ -167,7 +167,7 @@ try {
     if ((Get-Service -Name W32Time -ErrorAction Stop).Status -eq 'Running') {
         Fila 'ok' 'Hora' 'el servicio de hora de Windows funciona'
     } else {
-        Reparar 'Hora' 'el servicio de hora de Windows no funciona' 'se inicia y se sincroniza el reloj' 'se inicio el servicio de hora y se sincronizo el reloj' {
+        Reparar 'Hora' 'el servicio de hora de Windows no funciona' 'se inicia y se sincroniza el reloj' 'el servicio de hora ya funciona y el reloj quedo sincronizado' {
             Start-Service -Name W32Time -ErrorAction Stop
             & w32tm /resync 2>&1 | Out-Null
         }
@@ -178,7 +178,7 @@ try {
     if ((Get-Service -Name Spooler -ErrorAction Stop).Status -eq 'Running') {
         Fila 'ok' 'Impresion' 'la cola de impresion funciona'
     } else {
-        Reparar 'Impresion' 'la cola de impresion no funciona' 'se inicia' 'se inicio la cola de impresion' {
+        Reparar 'Impresion' 'la cola de impresion no funciona' 'se inicia' 'la cola de impresion ya funciona' {
             Start-Service -Name Spooler -ErrorAction Stop
         }
     }
