@@ -20,11 +20,11 @@ namespace AlbeRo {
       StackPanel textos = new StackPanel();
       Grid.SetColumn(textos, 1);
       textos.Children.Add(new TextBlock { Text = nombre, FontWeight = FontWeights.SemiBold, FontSize = 14,
-        Foreground = Iconos.Pincel("#0F1A2B") });
+        Foreground = Iconos.Pincel(Tema.Tinta) });
       // With a null or empty detail, the row holds the name alone and no grey line or spacing is
       // added.
       if (!string.IsNullOrEmpty(detalle)) {
-        textos.Children.Add(new TextBlock { Text = detalle, FontSize = 13, Foreground = Iconos.Pincel("#637083"),
+        textos.Children.Add(new TextBlock { Text = detalle, FontSize = 13, Foreground = Iconos.Pincel(Tema.Gris),
           Margin = new Thickness(0, 2, 0, 0), TextWrapping = TextWrapping.Wrap });
       }
       fila.Children.Add(textos);
@@ -41,13 +41,13 @@ namespace AlbeRo {
   //  Un cuadro propio con título, texto y botones; no el cuadro gris con el icono de error de Windows.
   public static class Dialogo {
     public static bool Preguntar(Window duena, string titulo, string texto, string si, string no) {
-      const string xaml = @"<Window xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' Width='440' SizeToContent='Height' WindowStartupLocation='CenterOwner' ResizeMode='NoResize'
+      const string xaml = "<Window " + Tema.NS + @" Width='440' SizeToContent='Height' WindowStartupLocation='CenterOwner' ResizeMode='NoResize'
    WindowStyle='None' AllowsTransparency='True' Background='Transparent' FontFamily='Segoe UI' ShowInTaskbar='False'>
   <Border Margin='14' CornerRadius='12' Background='White' BorderBrush='#D5DBE3' BorderThickness='1'>
     <Border.Effect><DropShadowEffect BlurRadius='22' ShadowDepth='4' Opacity='0.22'/></Border.Effect>
     <StackPanel Margin='28,24,24,20'>
-      <TextBlock x:Name='T' FontSize='18' FontWeight='SemiBold' Foreground='#0F1A2B' TextWrapping='Wrap' Margin='0,0,0,10'/>
-      <TextBlock x:Name='X' FontSize='14' Foreground='#637083' TextWrapping='Wrap' LineHeight='21'/>
+      <TextBlock x:Name='T' FontSize='18' FontWeight='SemiBold' Foreground='" + Tema.Tinta + @"' TextWrapping='Wrap' Margin='0,0,0,10'/>
+      <TextBlock x:Name='X' FontSize='14' Foreground='" + Tema.Gris + @"' TextWrapping='Wrap' LineHeight='21'/>
       <StackPanel Orientation='Horizontal' HorizontalAlignment='Right' Margin='0,22,0,0'>
         <Button x:Name='No' Style='{DynamicResource Secundario}' IsCancel='True'/>
         <Button x:Name='Si' Style='{DynamicResource Primario}' IsDefault='True'/>

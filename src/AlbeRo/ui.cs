@@ -448,7 +448,7 @@ namespace AlbeRo
                 l.Margin = new Thickness(0, 0, 6, 0);
                 // Every step up to and including the current one is painted in the accent colour.
                 // With four steps and actual 1, the first two bars are filled.
-                l.Background = Iconos.Pincel(i <= actual ? Marca.Acento : "#E7EBF0");
+                l.Background = Iconos.Pincel(i <= actual ? Marca.Acento : Tema.Linea);
                 Pasos.Children.Add(l);
             }
             if (pasoTxt != null)

@@ -46,7 +46,7 @@ namespace BelsaTra
         {
             soloRevisar = revisar;
             V = new AlbeRo.Ventana(Programa.Nombre, "Diagnóstico y reparación", new[] { "Inicio", "Revisión", "Resultado" });
-            V.PieLateral.Text = AlbeRo.Marca.Empresa + "  ·  v2.5";
+            V.PieLateral.Text = AlbeRo.Marca.Empresa + "  ·  v" + Programa.VERSION;
             V.MarcaTxt.Text = Programa.Nombre;
             V.Primario.Click += delegate { Primario(); };
             V.Secundario.Click += delegate { Secundario(); };
@@ -154,7 +154,7 @@ namespace BelsaTra
 
             V.MarcarPaso(0);
             FrameworkElement cuerpo = V.Cargar(
-                "<StackPanel xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml'>" +
+                "<StackPanel " + AlbeRo.Tema.NS + ">" +
                 "  <TextBlock Style='{DynamicResource Titulo}' Text='Revisemos este equipo'/>" +
                 "  <TextBlock Style='{DynamicResource Texto}' x:Name='Intro'/>" +
                 "  <UniformGrid x:Name='Cosas' Columns='2' Margin='0,22,0,0'/>" +
@@ -166,7 +166,7 @@ namespace BelsaTra
                 "      </StackPanel>" +
                 "    </CheckBox>" +
                 "  </Border>" +
-                "  <TextBlock x:Name='Cierra' Margin='2,14,0,0' FontSize='13' Foreground='#C77C00'/>" +
+                "  <TextBlock x:Name='Cierra' Margin='2,14,0,0' FontSize='13' Foreground='" + AlbeRo.Tema.Aviso + "'/>" +
                 "</StackPanel>");
 
             ((TextBlock)cuerpo.FindName("Intro")).Text =
@@ -181,17 +181,17 @@ namespace BelsaTra
 
             // Lo que revisa el motor.
             string[][] checada = new[] {
-                new[] { "M12,2 L20,5.5 L20,11.5 C20,16.5 16.6,20.6 12,22 C7.4,20.6 4,16.5 4,11.5 L4,5.5 Z",
+                new[] { AlbeRo.Iconos.Escudo,
                         "Programa y librerías", "Si el antivirus quitó algo, lo repone" },
-                new[] { "M7,18 A5,5 0 0 1 6.6,8.1 A6,6 0 0 1 18,9 A4.5,4.5 0 0 1 17.5,18 Z",
+                new[] { AlbeRo.Iconos.Nube,
                         "Bases de datos", "Las verifica y trae del respaldo las que falten" },
-                new[] { "M14.7,6.3 A4,4 0 0 0 9.4,11.6 L3.5,17.5 L6.5,20.5 L12.4,14.6 A4,4 0 0 0 17.7,9.3 L15.3,11.7 L12.3,8.7 Z",
+                new[] { AlbeRo.Iconos.Llave,
                         "Permisos y .NET", "Carpeta, Defender, SQLite y Excel" },
-                new[] { "M2,12 L7,12 L9.5,5 L14,19 L16.5,12 L22,12",
+                new[] { AlbeRo.Iconos.Pulso,
                         "Hora, impresión y disco", "Lo que hace fallar el día a día" },
-                new[] { "M13,2 L4,14 L11,14 L10,22 L20,9 L13,9 Z",
+                new[] { AlbeRo.Iconos.Rayo,
                         "Apagones", "Preferencias dañadas por un apagado de golpe" },
-                new[] { "M11,10 L13,10 L13,18 L11,18 Z M11,6 L13,6 L13,8 L11,8 Z",
+                new[] { AlbeRo.Iconos.Info,
                         "Escritorio remoto", "Varias sesiones a la vez, si el equipo lo usa" },
             };
 
@@ -214,7 +214,7 @@ namespace BelsaTra
                 // The last argument is true only for the pulse-line icon, whose path is an open
                 // line rather than a closed shape; the path text is compared exactly.
                 icono.Child = AlbeRo.Iconos.Simbolo(renuevo[0], AlbeRo.Marca.Acento, 16,
-                    renuevo[0] == "M2,12 L7,12 L9.5,5 L14,19 L16.5,12 L22,12");
+                    renuevo[0] == AlbeRo.Iconos.Pulso);
                 uno.Children.Add(icono);
 
                 StackPanel textos = new StackPanel();
@@ -229,7 +229,7 @@ namespace BelsaTra
                 {
                     Text = renuevo[2],
                     FontSize = 12.5,
-                    Foreground = AlbeRo.Iconos.Pincel("#637083"),
+                    Foreground = AlbeRo.Iconos.Pincel(AlbeRo.Tema.Gris),
                     TextWrapping = TextWrapping.Wrap
                 });
                 uno.Children.Add(textos);
@@ -258,7 +258,7 @@ namespace BelsaTra
             V.MarcarPaso(1);
 
             FrameworkElement cuerpo = V.Cargar(
-                "<Grid xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml'>" +
+                "<Grid " + AlbeRo.Tema.NS + ">" +
                 "  <Grid.RowDefinitions>" +
                 "    <RowDefinition Height='Auto'/>" +
                 "    <RowDefinition Height='Auto'/>" +
@@ -433,20 +433,20 @@ namespace BelsaTra
             switch (r.Estado)
             {
                 case "ok":
-                    return AlbeRo.Fila.Resultado("M9,16.2 L4.8,12 L3.4,13.4 L9,19 L21,7 L19.6,5.6 Z",
-                        "#1E9E5A", r.Nombre, r.Detalle, false);
+                    return AlbeRo.Fila.Resultado(AlbeRo.Iconos.Check,
+                        AlbeRo.Tema.Ok, r.Nombre, r.Detalle, false);
                 case "reparado":
-                    return AlbeRo.Fila.Resultado("M14.7,6.3 A4,4 0 0 0 9.4,11.6 L3.5,17.5 L6.5,20.5 L12.4,14.6 A4,4 0 0 0 17.7,9.3 L15.3,11.7 L12.3,8.7 Z",
+                    return AlbeRo.Fila.Resultado(AlbeRo.Iconos.Llave,
                         AlbeRo.Marca.Acento, r.Nombre + " — reparado", r.Detalle, false);
                 case "aviso":
-                    return AlbeRo.Fila.Resultado("M11,6 L13,6 L13,14 L11,14 Z M11,16 L13,16 L13,18 L11,18 Z",
-                        "#C77C00", r.Nombre, r.Detalle, false);
+                    return AlbeRo.Fila.Resultado(AlbeRo.Iconos.Exclamacion,
+                        AlbeRo.Tema.Aviso, r.Nombre, r.Detalle, false);
                 case "falla":
-                    return AlbeRo.Fila.Resultado("M19,6.41 L17.59,5 L12,10.59 L6.41,5 L5,6.41 L10.59,12 L5,17.59 L6.41,19 L12,13.41 L17.59,19 L19,17.59 L13.41,12 Z",
-                        "#D93636", r.Nombre, r.Detalle, false);
+                    return AlbeRo.Fila.Resultado(AlbeRo.Iconos.Cruz,
+                        AlbeRo.Tema.Falla, r.Nombre, r.Detalle, false);
                 default:
-                    return AlbeRo.Fila.Resultado("M11,10 L13,10 L13,18 L11,18 Z M11,6 L13,6 L13,8 L11,8 Z",
-                        "#7A8699", r.Nombre, r.Detalle, false);
+                    return AlbeRo.Fila.Resultado(AlbeRo.Iconos.Info,
+                        AlbeRo.Tema.Info, r.Nombre, r.Detalle, false);
             }
         }
 
@@ -478,7 +478,7 @@ namespace BelsaTra
             }
 
             FrameworkElement cuerpo = V.Cargar(
-                "<Grid xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml'>" +
+                "<Grid " + AlbeRo.Tema.NS + ">" +
                 "  <Grid.RowDefinitions>" +
                 "    <RowDefinition Height='Auto'/>" +
                 "    <RowDefinition Height='Auto'/>" +
@@ -503,29 +503,29 @@ namespace BelsaTra
             string color, simbolo, titulo, texto;
             if (error != null)
             {
-                color = "#D93636";
-                simbolo = "M19,6.41 L17.59,5 L12,10.59 L6.41,5 L5,6.41 L10.59,12 L5,17.59 L6.41,19 L12,13.41 L17.59,19 L19,17.59 L13.41,12 Z";
+                color = AlbeRo.Tema.Falla;
+                simbolo = AlbeRo.Iconos.Cruz;
                 titulo = "No se pudo terminar la revisión";
                 texto = error;
             }
             else if (fallas > 0)
             {
-                color = "#D93636";
-                simbolo = "M11,6 L13,6 L13,14 L11,14 Z M11,16 L13,16 L13,18 L11,18 Z";
+                color = AlbeRo.Tema.Falla;
+                simbolo = AlbeRo.Iconos.Exclamacion;
                 titulo = fallas == 1 ? "Queda un problema por resolver" : "Quedan " + fallas + " problemas por resolver";
                 texto = "Abajo está qué hacer con cada uno. Si no sabes cómo, avisa a " + AlbeRo.Marca.Soporte + ".";
             }
             else if (avisos > 0)
             {
-                color = "#C77C00";
-                simbolo = "M9,16.2 L4.8,12 L3.4,13.4 L9,19 L21,7 L19.6,5.6 Z";
+                color = AlbeRo.Tema.Aviso;
+                simbolo = AlbeRo.Iconos.Check;
                 titulo = reparados > 0 ? "Listo: se arregló lo que hacía falta" : "El equipo está bien";
                 texto = "Hay " + (avisos == 1 ? "un aviso" : avisos + " avisos") + " para revisar cuando puedas.";
             }
             else
             {
-                color = "#1E9E5A";
-                simbolo = "M9,16.2 L4.8,12 L3.4,13.4 L9,19 L21,7 L19.6,5.6 Z";
+                color = AlbeRo.Tema.Ok;
+                simbolo = AlbeRo.Iconos.Check;
                 titulo = reparados > 0 ? "Listo: se arregló lo que hacía falta" : "Todo en orden";
                 texto = AlbeRo.Marca.Programa + " está listo para trabajar en este equipo.";
             }
@@ -560,9 +560,9 @@ namespace BelsaTra
                     CornerRadius = new CornerRadius(14),
                     Padding = new Thickness(12, 5, 12, 5),
                     Margin = new Thickness(0, 0, 8, 8),
-                    Background = AlbeRo.Iconos.Pincel(col == "#1E9E5A" ? "#E7F6EE"
-                        : col == "#C77C00" ? "#FFF4E0"
-                        : col == "#D93636" ? "#FDECEC"
+                    Background = AlbeRo.Iconos.Pincel(col == AlbeRo.Tema.Ok ? AlbeRo.Tema.OkSuave
+                        : col == AlbeRo.Tema.Aviso ? AlbeRo.Tema.AvisoSuave
+                        : col == AlbeRo.Tema.Falla ? AlbeRo.Tema.FallaSuave
                         : AlbeRo.Marca.AcentoSuave)
                 };
                 pildora.Child = new TextBlock
@@ -575,9 +575,9 @@ namespace BelsaTra
                 cuentas.Children.Add(pildora);
             };
             cuenta(reparados, "arreglado", "arreglados", AlbeRo.Marca.Acento);
-            cuenta(fallas, "problema", "problemas", "#D93636");
-            cuenta(avisos, "aviso", "avisos", "#C77C00");
-            cuenta(enOrden, "en orden", "en orden", "#1E9E5A");
+            cuenta(fallas, "problema", "problemas", AlbeRo.Tema.Falla);
+            cuenta(avisos, "aviso", "avisos", AlbeRo.Tema.Aviso);
+            cuenta(enOrden, "en orden", "en orden", AlbeRo.Tema.Ok);
 
             StackPanel resultados = (StackPanel)cuerpo.FindName("Lista");
             // Sections are added in a fixed order, worst first, no matter the order the rows
@@ -595,11 +595,11 @@ namespace BelsaTra
                     resultados.Children.Add(FilaDe(una));
                 }
             };
-            seccion("falla", "Problemas que quedan", "#D93636");
+            seccion("falla", "Problemas que quedan", AlbeRo.Tema.Falla);
             seccion("reparado", "Lo que se arregló", AlbeRo.Marca.Acento);
-            seccion("aviso", "Avisos", "#C77C00");
-            seccion("ok", "Revisado y en orden", "#1E9E5A");
-            seccion("info", "Datos del equipo", "#7A8699");
+            seccion("aviso", "Avisos", AlbeRo.Tema.Aviso);
+            seccion("ok", "Revisado y en orden", AlbeRo.Tema.Ok);
+            seccion("info", "Datos del equipo", AlbeRo.Tema.Info);
 
             V.Mostrar(cuerpo);
             // The report button appears only if the report folder exists when the page is built.
