@@ -180,7 +180,7 @@ namespace BelsaTra
             UniformGrid cosas = (UniformGrid)cuerpo.FindName("Cosas");
 
             // Lo que revisa el motor.
-            string[][] checada = new[] {
+            string[][] areas = new[] {
                 new[] { AlbeRo.Iconos.Escudo,
                         "Programa y librerías", "Si el antivirus quitó algo, lo repone" },
                 new[] { AlbeRo.Iconos.Nube,
@@ -195,7 +195,7 @@ namespace BelsaTra
                         "Escritorio remoto", "Varias sesiones a la vez, si el equipo lo usa" },
             };
 
-            foreach (string[] renuevo in checada)
+            foreach (string[] area in areas)
             {
                 Grid uno = new Grid { Margin = new Thickness(0, 0, 14, 14) };
                 uno.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -213,21 +213,21 @@ namespace BelsaTra
 
                 // The last argument is true only for the pulse-line icon, whose path is an open
                 // line rather than a closed shape; the path text is compared exactly.
-                icono.Child = AlbeRo.Iconos.Simbolo(renuevo[0], AlbeRo.Marca.Acento, 16,
-                    renuevo[0] == AlbeRo.Iconos.Pulso);
+                icono.Child = AlbeRo.Iconos.Simbolo(area[0], AlbeRo.Marca.Acento, 16,
+                    area[0] == AlbeRo.Iconos.Pulso);
                 uno.Children.Add(icono);
 
                 StackPanel textos = new StackPanel();
                 Grid.SetColumn(textos, 1);
                 textos.Children.Add(new TextBlock
                 {
-                    Text = renuevo[1],
+                    Text = area[1],
                     FontWeight = FontWeights.SemiBold,
                     FontSize = 13.5
                 });
                 textos.Children.Add(new TextBlock
                 {
-                    Text = renuevo[2],
+                    Text = area[2],
                     FontSize = 12.5,
                     Foreground = AlbeRo.Iconos.Pincel(AlbeRo.Tema.Gris),
                     TextWrapping = TextWrapping.Wrap
