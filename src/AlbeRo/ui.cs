@@ -484,7 +484,7 @@ namespace AlbeRo
             CubicEase e = new CubicEase();
             e.EasingMode = EasingMode.EaseOut;
             pagina.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0, 1, d) { EasingFunction = e });
-            ((TranslateTransform)pagina.RenderTransform).BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation(14, 0, d) { EasingFunction = e });
+            pagina.RenderTransform.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation(14, 0, d) { EasingFunction = e });
         }
 
         public void Botones(string primario, string secundario, string enlace = null)
@@ -575,7 +575,7 @@ namespace AlbeRo
             {
                 animando = false;
                 franja.Visibility = Visibility.Collapsed;
-                ((TranslateTransform)franja.RenderTransform).BeginAnimation(TranslateTransform.XProperty, null);
+                franja.RenderTransform.BeginAnimation(TranslateTransform.XProperty, null);
                 relleno.Visibility = Visibility.Visible;
             }
             // The animation starts from the width currently on screen, not the stored valor. A
@@ -618,7 +618,7 @@ namespace AlbeRo
             DoubleAnimation viaje = new DoubleAnimation(-total * 0.30, total, new Duration(TimeSpan.FromMilliseconds(1400)));
             viaje.RepeatBehavior = RepeatBehavior.Forever;
             viaje.EasingFunction = new SineEase { EasingMode = EasingMode.EaseInOut };
-            ((TranslateTransform)franja.RenderTransform).BeginAnimation(TranslateTransform.XProperty, viaje);
+            franja.RenderTransform.BeginAnimation(TranslateTransform.XProperty, viaje);
         }
     }
 }
