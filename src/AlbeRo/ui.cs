@@ -336,9 +336,6 @@ namespace AlbeRo
         // minimizar y cerrar, y arrastre desde la parte superior.
         public Ventana(string titulo, string subtitulo, string[] pasos)
         {
-            string a = Marca.Degradado[0];
-            string b = Marca.Degradado[1];
-            string c = Marca.Degradado[2];
             // The title goes into a single-quoted XAML attribute, so it is escaped first.
             // Characters such as an apostrophe or an ampersand would otherwise break the markup
             // when it is parsed.
