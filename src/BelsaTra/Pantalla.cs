@@ -56,7 +56,6 @@ namespace BelsaTra
             V.W.Closing += delegate(object s, System.ComponentModel.CancelEventArgs e)
             {
                 if (motor.Corriendo)
-
                 {
                     if (!AlbeRo.Dialogo.Preguntar(V.W,
                         "¿Detener la revisión?",
@@ -82,7 +81,6 @@ namespace BelsaTra
         /// </summary>
         void Primario()
         {
-
             if (pagina == 0)
             {
                 Empezar();
@@ -109,13 +107,11 @@ namespace BelsaTra
             // started directly with its own folder as the working directory. A second failure is
             // ignored because the window closes either way.
             try
-
             {
                 Process.Start(new ProcessStartInfo("explorer.exe", "\"" + FacturaExe + "\"")
                 {
                     UseShellExecute = true
                 });
-
             }
             catch
             {
@@ -303,7 +299,6 @@ namespace BelsaTra
             System.Threading.Tasks.Task.Run(delegate
             {
                 try
-
                 {
                     // Preparation happens only once per window. A second run skips it, but if it
                     // threw, preparado stays false and the next run tries again.
@@ -319,7 +314,6 @@ namespace BelsaTra
                     mandar.BeginInvoke(new Action(delegate
                     {
                         try
-
                         {
                             motor.Iniciar(soloRevisar, delegate(string l)
                             {
@@ -328,7 +322,6 @@ namespace BelsaTra
                             {
                                 mandar.BeginInvoke(new Action(delegate { Fin(c); }));
                             });
-
                         }
                         catch (Exception e)
                         {
@@ -337,7 +330,6 @@ namespace BelsaTra
                             Fin(-1, "No se pudo abrir PowerShell en este equipo: " + e.Message);
                         }
                     }));
-
                 }
                 catch (Exception e)
                 {
